@@ -20,7 +20,7 @@ namespace HotelSources
     {
         #region Variables
         public static string _userName = string.Empty, _password = string.Empty, _Branch = string.Empty;
-        public static string HotelActionURL = "http://xml.hotelresb2b.com/xml/listen_xml.jsp?";
+        public static string HotelActionURL = ConfigurationManager.AppSettings["RestelURL"] ?? "http://xml.hotelresb2b.com/xml/listen_xml.jsp?";
         private HotelSearchRQ _searchRequest = null;
         private string traceid = string.Empty;
         decimal ConversionRate = 1;
@@ -1398,7 +1398,6 @@ namespace HotelSources
         {
             try
             {
-               HotelActionURL = "http://xml.hotelresb2b.com/xml/listen_xml.jsp?";
                 pRequest="xml="+HttpUtility.UrlEncode(pRequest);
                 string strQuery = "codigousu=" + _userName + "&clausu=" + _password + "&afiliacio=" + _Branch.Split('^')[0] + "&secacc=" + _Branch.Split('^')[1];
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(HotelActionURL + strQuery + "&" + pRequest);
