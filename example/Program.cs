@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Core;
+using HotelBookingEngine;
+using HotelSources;
+
+namespace RestelExample
+{
+    // Does the booking engine's part for one job of Restel: reads the request file, calls the job, prints the response.
+    public class Program
+    {
+        public static void Main(string[] args)
+        {
+            string request = File.ReadAllText(args[1]);
+            IHotel hotel = new Restel();
+            switch (args[0])
+            {
+                case "search":
+                    HotelSearchRS response = new HotelSearchRS() { HotelStays = new List<HotelStay>(), Filter = new Filter() };
+                    hotel.Search(request.Deserialize<HotelSearchRQ>(), ref response);
+                    Console.WriteLine(response.Serialize());
+                    break;
+                case "price":
+                    Console.WriteLine(hotel.Price(request.Deserialize<HotelSearchRQ>(), args[2]));
+                    break;
+                case "checkrates":
+                    Console.WriteLine(hotel.CheckRates(request.Deserialize<CheckRatesRQ>()));
+                    break;
+                case "book":
+                    Console.WriteLine(hotel.Book(request.Deserialize<HotelBookRQ>()));
+                    break;
+                case "cancel":
+                    Console.WriteLine(hotel.CancelBookingRQRS(request.Deserialize<HotelCancelRQRS>()));
+                    break;
+                default:
+                    Console.WriteLine("usage: <search|price|checkrates|book|cancel> <request.xml> [hotelId]");
+                    break;
+            }
+        }
+    }
+}
