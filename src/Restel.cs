@@ -431,7 +431,7 @@ namespace HotelSources
                                             .ToList();
 
                             // If the combo fails the same-type check, skip this hotel entirely:
-                            if (!IsSameRoomCombination(cartesian[0]))
+                            if (!IsSameRoomCombination(cartesian.FirstOrDefault()))
                                 continue;  // skip this hotel entirely
 
                             HashSet<string> uqBBs = null;
@@ -705,7 +705,7 @@ namespace HotelSources
                         r.Cod = reg.Cod;
                         if (!string.IsNullOrEmpty(meal))
                         {
-                            if(meal.ToUpper().Replace("&","AND").Contains(getMealType(reg.Cod.ToUpper())))
+                            if(meal.ToUpper().Replace("&","AND").Contains(getMealType(reg.Cod.ToUpper()).ToUpper()))
                             roomList.Add(r);
                         }
                         else
