@@ -86,7 +86,7 @@ namespace Core
 
     public static class Credentials
     {
-        public static bool getCredentials(List<AgentSupplierMapping> mappings, ref string userName, ref string password, ref string branch, string traceId, string supplierCode, bool isSupplierCode)
+        public static bool getCredentials(List<AgentSupplierMapping> mappings, ref string userName, ref string password, ref string branch, string traceId, string supplierCode, bool reserved)
         {
             AgentSupplierMapping mapping = mappings?.FirstOrDefault(m => m.SupplierCode == supplierCode);
             if (mapping == null)
