@@ -76,7 +76,7 @@ namespace RestelServer
             else if (tipo == "24")
                 respuesta.Add(new XElement("parametros", new XElement("observaciones", (string)HotelOf(Lins(p).First()).Element("remark"))));
             else if (tipo == "144")
-                respuesta.Add(new XElement("parametros", Policy(HotelOf(Lins(p).First()), Lins(p).First())));
+                respuesta.Add(new XElement("parametros", Policy(Lins(p).First())));
             else if (tipo == "202")
                 respuesta.Add(Reserve(p));
             else if (tipo == "3")
@@ -84,7 +84,7 @@ namespace RestelServer
             else if (tipo == "142")
             {
                 Booking booking = bookings[(string)p.Element("localizador")];
-                respuesta.Add(new XElement("parametros", p.Element("localizador"), Policy(booking.Hotel, booking.Lins[0])));
+                respuesta.Add(new XElement("parametros", p.Element("localizador"), Policy(booking.Lins[0])));
             }
             else if (tipo == "401")
                 respuesta.Add(Cancel(p));
@@ -135,9 +135,9 @@ namespace RestelServer
         }
 
         // The hotel's cancellation rule for the arrival date of a lin.
-        private XElement Policy(XElement hotel, string lin)
+        private XElement Policy(string lin)
         {
-            XElement rule = hotel.Element("rule");
+            XElement rule = HotelOf(lin).Element("rule");
             DateTime arrival = DateTime.ParseExact(lin.Split('#')[4], "yyyyMMdd", CultureInfo.InvariantCulture);
             return new XElement("politicaCanc", new XAttribute("fecha", arrival.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture)),
                 new XElement("dias_antelacion", (string)rule.Attribute("days")), new XElement("noches_gasto", (string)rule.Attribute("nights")),
