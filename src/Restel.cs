@@ -19,7 +19,7 @@ namespace HotelSources
     public class Restel : IHotel
     {
         #region Variables
-        public static string _userName = string.Empty, _password = string.Empty, _Branch = string.Empty;
+        public string _userName = string.Empty, _password = string.Empty, _Branch = string.Empty;
         public static string HotelActionURL = ConfigurationManager.AppSettings["RestelURL"] ?? "http://xml.hotelresb2b.com/xml/listen_xml.jsp?";
         private HotelSearchRQ _searchRequest = null;
         private string traceid = string.Empty;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Core;
 using HotelBookingEngine;
 using HotelSources;
@@ -54,10 +55,10 @@ namespace RestelTests
             };
         }
 
-        private HotelSearchRS Search(HotelSearchRQ request)
+        private HotelSearchRS Search(HotelSearchRQ request, IHotel hotel = null)
         {
             HotelSearchRS response = new HotelSearchRS { HotelStays = new List<HotelStay>(), Filter = new Filter() };
-            restel.Search(request, ref response);
+            (hotel ?? restel).Search(request, ref response);
             return response;
         }
 
@@ -187,6 +188,22 @@ namespace RestelTests
         {
             RoomsType room = Assert.Single(SearchAndPrice(PlayaSol + "|Bed & Breakfast").RoomTypes);
             Assert.Equal("Bed and Breakfast", room.BoardBasis);
+        }
+
+        [Fact]
+        public void ConcurrentSearchesKeepTheirAgentsCredentials()
+        {
+            Func<string, Task<int[]>> agent = password => Task.Factory.StartNew(() => Enumerable.Range(0, 10).Select(i =>
+            {
+                HotelSearchRQ request = SearchRQ("PMI", CheckIn);
+                request.TraceId = traceId + password + i;
+                request.AgentSupplierMapping[0].Password = password;
+                return Search(request, new Restel()).HotelStays.Count;
+            }).ToArray(), TaskCreationOptions.LongRunning);
+            Task<int[]> valid = agent("RSTPASS"), wrong = agent("WRONG");
+
+            Assert.All(valid.Result, count => Assert.Equal(2, count));
+            Assert.All(wrong.Result, count => Assert.Equal(0, count));
         }
 
         [Fact]
