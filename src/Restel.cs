@@ -10,6 +10,7 @@ using System.Configuration;
 using System.Net;
 using System.IO;
 using System.Globalization;
+using System.Security;
 using HotelBookingEngine;
 using Core;
 using System.Threading.Tasks;
@@ -1259,8 +1260,8 @@ namespace HotelSources
                 {
                     sb.Append("<pax>");
                     sb.Append("<titulo>Sr</titulo>");
-                    sb.Append("<nombrePax>" + BookRequest.Rooms[r].Adults[i].FirstName + "</nombrePax>");
-                    sb.Append("<apellidos>" + BookRequest.Rooms[r].Adults[i].LastName + "</apellidos>");
+                    sb.Append("<nombrePax>" + SecurityElement.Escape(BookRequest.Rooms[r].Adults[i].FirstName) + "</nombrePax>");
+                    sb.Append("<apellidos>" + SecurityElement.Escape(BookRequest.Rooms[r].Adults[i].LastName) + "</apellidos>");
                     sb.Append("<edad>40</edad>");
                     sb.Append("</pax>");
                 }
@@ -1269,9 +1270,9 @@ namespace HotelSources
                     for (int i = 0; i < BookRequest.Rooms[r].Childs.Length; i++)
                     {
                         sb.Append("<pax>");
-                        sb.Append("<titulo>"+BookRequest.Rooms[r].Childs[i].Title+"</titulo>");
-                        sb.Append("<nombrePax>" + BookRequest.Rooms[r].Childs[i].FirstName + "</nombrePax>");
-                        sb.Append("<apellidos>" + BookRequest.Rooms[r].Childs[i].LastName + "</apellidos>");
+                        sb.Append("<titulo>"+SecurityElement.Escape(BookRequest.Rooms[r].Childs[i].Title)+"</titulo>");
+                        sb.Append("<nombrePax>" + SecurityElement.Escape(BookRequest.Rooms[r].Childs[i].FirstName) + "</nombrePax>");
+                        sb.Append("<apellidos>" + SecurityElement.Escape(BookRequest.Rooms[r].Childs[i].LastName) + "</apellidos>");
                         sb.Append("<edad>" + BookRequest.Rooms[r].Childs[i].Age + "</edad>");
                         sb.Append("</pax>");
                     }

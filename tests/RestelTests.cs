@@ -87,9 +87,9 @@ namespace RestelTests
             }).Deserialize<CheckRatesRS>();
         }
 
-        private string Book(Accommodation room)
+        private string Book(Accommodation room, string lastName = "Smith")
         {
-            Guest guest = new Guest { Title = "Mr", FirstName = "John", LastName = "Smith", Age = "40" };
+            Guest guest = new Guest { Title = "Mr", FirstName = "John", LastName = lastName, Age = "40" };
             return restel.Book(new HotelBookRQ
             {
                 TraceId = traceId,
@@ -101,11 +101,11 @@ namespace RestelTests
             });
         }
 
-        private HotelBookRS CheckAndBook()
+        private HotelBookRS CheckAndBook(string lastName = "Smith")
         {
             Accommodation room = Room(SearchAndPrice(PlayaSol));
             CheckRates(room);
-            return Book(room).Deserialize<HotelBookRS>();
+            return Book(room, lastName).Deserialize<HotelBookRS>();
         }
 
         private HotelCancelRQRS Cancel(string supplierRef)
@@ -152,6 +152,12 @@ namespace RestelTests
 
             Assert.Equal("Success", booking.Status);
             Assert.Matches(@"^\w+\^\w+$", booking.SupplierRef);
+        }
+
+        [Fact]
+        public void BookSendsAGuestNameWithMarkupCharacters()
+        {
+            Assert.Equal("Success", CheckAndBook("Smith & Jones").Status);
         }
 
         [Fact]
