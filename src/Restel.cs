@@ -1282,11 +1282,13 @@ namespace HotelSources
 
             sb.Append("</parametros>");
             sb.Append("</peticion>");
-            string RoomReservationRS=string.Empty;
-            if (GetSupplierRS(sb.ToString(),HotelActionURL, out RoomReservationRS))
+            string RoomReservationRQ=sb.ToString(), RoomReservationRS=string.Empty;
+            // only the confirmation is handed back to Book: the reservation itself is never sent twice
+            sb.Clear();
+            if (GetSupplierRS(RoomReservationRQ,HotelActionURL, out RoomReservationRS))
             {
                     
-                Audit.SaveXml("Restel/Booking/PreBook_RQ_" + traceid,sb.ToString());
+                Audit.SaveXml("Restel/Booking/PreBook_RQ_" + traceid,RoomReservationRQ);
                 Audit.SaveXml("Restel/Booking/PreBook_RS_" + traceid,RoomReservationRS.ToString());
                 var ser = new SerializeDeserialize<Respuesta>();
                 Respuesta RR = ser.DeserializeData(RoomReservationRS.Replace("<?xml version=\"1.0\"?>", ""));

@@ -62,9 +62,9 @@ namespace RestelTests
             return response;
         }
 
-        private HotelRoomRS SearchAndPrice(string hotelId)
+        private HotelRoomRS SearchAndPrice(string hotelId, HotelSearchRQ request = null)
         {
-            HotelSearchRQ request = SearchRQ("PMI", CheckIn);
+            request = request ?? SearchRQ("PMI", CheckIn);
             Search(request);
             return restel.Price(request, hotelId).Deserialize<HotelRoomRS>();
         }
@@ -222,6 +222,18 @@ namespace RestelTests
         public void BookWithoutCheckRatesBooksNothing()
         {
             Assert.Equal(string.Empty, Book(Room(SearchAndPrice(PlayaSol))));
+        }
+
+        [Fact]
+        public void BookDoesNotSendTheReservationAgainWhenItsTotalDiffersFromThePrice()
+        {
+            HotelSearchRQ request = SearchRQ("PMI", CheckIn);
+            request.GeneralInfo.RequestedCurrency = "EUR";
+            request.CurrencyConversion = new List<CurrencyConversion> { new CurrencyConversion { FromCurrency = "GBP", CurrentConversionFactor = 1.2m } };
+            Accommodation room = Room(SearchAndPrice(PlayaSol, request));
+            CheckRates(room);
+
+            Assert.Equal(string.Empty, Book(room));
         }
 
         [Fact]
