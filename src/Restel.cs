@@ -279,7 +279,7 @@ namespace HotelSources
 
                 if (_searchRequest.GeneralInfo.RequestedCurrency != "GBP")
                     ConversionRate = _searchRequest.CurrencyConversion.Where(x => x.FromCurrency == "GBP").FirstOrDefault().CurrentConversionFactor;
-                if (string.IsNullOrEmpty(_searchRequest.Request.MealType))
+                if (!searchRS.StartsWith("<HotelResults>"))
                     searchRS = "<HotelResults>" + searchRS.Replace("\n\n", "") + "</HotelResults>";
 
                 var ser = new SerializeDeserialize<HotelResults>();

@@ -179,9 +179,10 @@ namespace RestelTests
         }
 
         [Fact]
-        public void MealTypeRefiltersTheCachedSearch()
+        public void ARepeatedSearchIsAnsweredAndRefilteredByMealTypeFromTheCache()
         {
             Search(SearchRQ("PMI", CheckIn));
+            Assert.Equal(2, Search(SearchRQ("PMI", CheckIn)).HotelStays.Count);
 
             HotelSearchRS response = Search(SearchRQ("PMI", CheckIn, "Full Board"));
             HotelStay stay = Assert.Single(response.HotelStays);
