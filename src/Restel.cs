@@ -388,7 +388,7 @@ namespace HotelSources
                             }
 
                             var roomStayCandidates = _searchRequest.Request.Rooms;
-                            PriceList = PriceList.OrderBy(o => o.Prr).ToList();
+                            PriceList = PriceList.OrderBy(o => Convert.ToDecimal(o.Prr)).ToList();
 
                             // Build a queue for each room's paxStrings
                             var customerRoomQueues = new List<List<Reg>>(roomStayCandidates.Length);

@@ -38,7 +38,7 @@ namespace RestelTests
             return new List<AgentSupplierMapping> { new AgentSupplierMapping { SupplierCode = "RST", UserName = "RSTUSER", Password = "RSTPASS", Branch = "RS^55501^AGENT1" } };
         }
 
-        private HotelSearchRQ SearchRQ(string cities, DateTime checkIn, string mealType = null)
+        private HotelSearchRQ SearchRQ(string cities, DateTime checkIn, string mealType = null, int nights = 3)
         {
             return new HotelSearchRQ
             {
@@ -48,7 +48,7 @@ namespace RestelTests
                 Request = new Request
                 {
                     HotelCity = new HotelCity { RestelCode = cities, GTCityId = "BAL", CityName = "Palma" },
-                    StayDateRange = new StayDateRange { Start = checkIn, End = checkIn.AddDays(3) },
+                    StayDateRange = new StayDateRange { Start = checkIn, End = checkIn.AddDays(nights) },
                     Rooms = new[] { new RoomStayCandidatesType { GuestCounts = new[] { new GuestCountType { PaxCode = "10", Count = "2" } } } },
                     MealType = mealType
                 }
@@ -195,6 +195,12 @@ namespace RestelTests
         {
             RoomsType room = Assert.Single(SearchAndPrice(PlayaSol + "|Bed & Breakfast").RoomTypes);
             Assert.Equal("Bed and Breakfast", room.BoardBasis);
+        }
+
+        [Fact]
+        public void SearchPricesAHotelAtItsCheapestRate()
+        {
+            Assert.Equal(70m, Assert.Single(Search(SearchRQ("IBZ", CheckIn, nights: 1)).HotelStays).TotalAmount);
         }
 
         [Fact]
