@@ -317,7 +317,7 @@ namespace HotelSources
                                 stay.BasicPropertyInfo.HotelName = hw.Nom;
 
                             // Address
-                            if ((hw.Pob != null && stay.BasicPropertyInfo.Address == null) || stay.BasicPropertyInfo.Address.AddressLines == null)
+                            if ((hw.Pob != null && stay.BasicPropertyInfo.Address == null) || stay.BasicPropertyInfo.Address?.AddressLines == null)
                             {
                                 stay.BasicPropertyInfo.Address = new AddressType
                                 {
