@@ -799,7 +799,7 @@ namespace HotelSources
 
 
                     if (reg.Pvp != null && Convert.ToDecimal(reg.Pvp) > Convert.ToDecimal(reg.Prr))
-                        pr += Convert.ToDecimal(reg.Pvp);
+                        pr += Convert.ToDecimal(reg.Pvp) / (decimal)Convert.ToInt32(reg.Lin[0].Split('#')[1]);
                     else
                         pr += Convert.ToDecimal(reg.Prr) / (decimal)Convert.ToInt32(reg.Lin[0].Split('#')[1]);
                     foreach (string lin in reg.Lin)
