@@ -1411,8 +1411,8 @@ namespace HotelSources
                 Stream reqStream = request.GetRequestStream();
                 reqStream.Write(reqBytes, 0, reqBytes.Length);
                 reqStream.Close();
-                HttpWebResponse objResponseFlights = (HttpWebResponse)request.GetResponse();
-                StreamReader oReader = new StreamReader(objResponseFlights.GetResponseStream(), Encoding.UTF8);
+                using HttpWebResponse objResponseFlights = (HttpWebResponse)request.GetResponse();
+                using StreamReader oReader = new StreamReader(objResponseFlights.GetResponseStream(), Encoding.UTF8);
                 pSearchRS = oReader.ReadToEnd().Replace("<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?>","").Replace("<!DOCTYPE respuesta SYSTEM \"http://xml.hotelresb2b.com/xml/dtd/res_disponibilidad_110.dtd\">","");
                 if (pSearchRS.Contains("Check-in date cannot be earlier than the current date."))
                     return false;
