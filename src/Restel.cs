@@ -1049,13 +1049,13 @@ namespace HotelSources
                                 
                                 preBookingRS.CancelPolicies = cancPol;
                             Audit.SaveXml("Rooms/ParseRS_" + traceid + "_" + HotelSource.Restel.ToString(), roomRs.Serialize<HotelRoomRS>().Replace(Convert.ToString("<?xml version=\"1.0\" encoding=\"utf-16\"?>"), ""));
+                            preBookingRS.Status = "Success";
                             }
                             catch (Exception ex)
                             {
                                 Audit.Add(traceid, EventType.PreBook.ToString(), ex.Message, ex.ToString(), "Restel", false);
                             }
                         
-                            preBookingRS.Status = "Success";
                         #endregion
                     }
                     catch (Exception ex)
