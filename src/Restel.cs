@@ -1302,7 +1302,6 @@ namespace HotelSources
                     {
                         if (Math.Round(roomRs.RoomTypes[r].TotalPrice) == Math.Round(Convert.ToDecimal(RR.Parametros.ImporteTotalReserva)))
                         {
-                            sb.Clear();
                             sb.Append("<peticion>");
                             sb.Append("<nombre>Servicio de confirmación/denegación de la reserva</nombre>");
                             sb.Append("<agencia>Agencia prueba</agencia>");
