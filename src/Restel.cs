@@ -375,7 +375,7 @@ namespace HotelSources
                                 // 2. Add to PriceList
                                 PriceList.Add(new Reg
                                 {
-                                    RoomNane = reg.hab.Desc,
+                                    RoomName = reg.hab.Desc,
                                     AdultChldCode = reg.p.Cod,
                                     Lin = reg.reg.Lin,
                                     Esr = reg.reg.Esr,
@@ -695,7 +695,7 @@ namespace HotelSources
                     foreach (Reg reg in hab.Reg)
                     {
                         Reg r = new Reg();
-                        r.RoomNane = hab.Desc;
+                        r.RoomName = hab.Desc;
                         r.AdultChldCode = p.Cod;
                         r.Lin = reg.Lin;
                         r.Esr = reg.Esr;
@@ -791,7 +791,7 @@ namespace HotelSources
                 foreach (Reg reg in sepRM)
                 {
                     decimal pr = 0;
-                    roomtype.RoomType = roomtype.RoomType + (string.IsNullOrEmpty(roomtype.RoomType) ? "" : "^") + reg.RoomNane;
+                    roomtype.RoomType = roomtype.RoomType + (string.IsNullOrEmpty(roomtype.RoomType) ? "" : "^") + reg.RoomName;
                     if (!string.IsNullOrEmpty(reg.Cod))
                     {
                         roomtype.BoardBasis = roomtype.BoardBasis + (string.IsNullOrEmpty(roomtype.BoardBasis) ? "" : ",") + getMealType(reg.Cod);
@@ -839,8 +839,8 @@ namespace HotelSources
         {
             if (rooms == null || rooms.Count == 0)
                 return false;
-            var roomName = rooms[0].RoomNane;
-            return rooms.All(r => r.RoomNane == roomName);
+            var roomName = rooms[0].RoomName;
+            return rooms.All(r => r.RoomName == roomName);
         }
 
         #endregion

@@ -99,7 +99,7 @@ namespace HotelSources
         public List<string> Lin { get; set; }
         // working fields: the room's name and its "adults-children" code
         [XmlIgnore]
-        public string RoomNane { get; set; }
+        public string RoomName { get; set; }
         [XmlIgnore]
         public string AdultChldCode { get; set; }
     }
