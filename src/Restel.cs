@@ -351,7 +351,7 @@ namespace HotelSources
                             DateTime[] StartDate = new DateTime[_searchRequest.Request.Rooms.Count()];
                             List<Reg> PriceList = new List<Reg>();
                             bool hasMealFilter = !string.IsNullOrEmpty(_searchRequest.Request.MealType);
-                            string paxStrings = hasMealFilter?_searchRequest.Request.MealType.ToUpper().Replace("&", "AND"):string.Empty;
+                            string requestedMeals = hasMealFilter?_searchRequest.Request.MealType.ToUpper().Replace("&", "AND"):string.Empty;
 
                             var allRegs = hw.Res.Pax
                                     .SelectMany(p => p.Hab, (p, hab) => new { p, hab })
@@ -364,8 +364,8 @@ namespace HotelSources
                                 {
                                     string regMeal = getMealType(reg.reg.Cod.ToUpper());
 
-                                    // Only keep if regMeal is in paxStrings
-                                    if (!paxStrings.Contains(regMeal.ToUpper()))
+                                    // Only keep if regMeal is in requestedMeals
+                                    if (!requestedMeals.Contains(regMeal.ToUpper()))
                                     {
                                         continue; // skip this room if not in the requested list
                                     }
@@ -469,14 +469,14 @@ namespace HotelSources
                                         basicPropMeals.Add(mealName);
                                     propMeal.Add(mealName);
 
-                                    decimal adderRate = 1;
+                                    decimal lineDivisor = 1;
                                     string[] lines = reg.Lin[0].Split('#');
-                                    if (lines.Length > 1) adderRate = Convert.ToDecimal(lines[1]);
+                                    if (lines.Length > 1) lineDivisor = Convert.ToDecimal(lines[1]);
 
                                     decimal pvp = (reg.Pvp != null) ? Convert.ToDecimal(reg.Pvp) : 0;
                                     decimal prr = (reg.Prr != null) ? Convert.ToDecimal(reg.Prr) : 0;
                                     decimal maxCostAndSelling = pvp > prr ? pvp : prr;
-                                    decimal dayWiseRate = maxCostAndSelling / adderRate;
+                                    decimal dayWiseRate = maxCostAndSelling / lineDivisor;
  
                                     TotalPrice += Math.Round(dayWiseRate * ConversionRate, 2);
                                     #endregion
@@ -605,7 +605,7 @@ namespace HotelSources
                             if (hotel.Desc != null) roomRs.HotelDescription = Convert.ToString(hotel.Desc);
                             #region hotelInfo
                             StringBuilder sb1 = new StringBuilder();
-                            string hotelinforS = string.Empty;
+                            string hotelInfoRS = string.Empty;
                             sb1.Append("<peticion>");
                             sb1.Append("<tipo>15</tipo>");
                             sb1.Append("<nombre>Servicio de información de hotel</nombre>");
@@ -615,11 +615,11 @@ namespace HotelSources
                             sb1.Append("<idioma>2</idioma>");
                             sb1.Append("</parametros>");
                             sb1.Append("</peticion>");
-                            if (GetSupplierRS(sb1.ToString(), HotelActionURL, out hotelinforS))
+                            if (GetSupplierRS(sb1.ToString(), HotelActionURL, out hotelInfoRS))
                             {
                                 var ser1 = new SerializeDeserialize<Respuesta>();
-                                Respuesta hotelinfor = ser1.DeserializeData(hotelinforS.Replace("<?xml version=\"1.0\"?>", ""));
-                                var imageList = hotelinfor?.Parametros?.Hotel?.Fotos?.Foto;
+                                Respuesta hotelInfo = ser1.DeserializeData(hotelInfoRS.Replace("<?xml version=\"1.0\"?>", ""));
+                                var imageList = hotelInfo?.Parametros?.Hotel?.Fotos?.Foto;
                                 if (imageList!=null && imageList.Count>0)
                                 {
                                     roomRs.Images = new Image[imageList.Count];
@@ -637,22 +637,22 @@ namespace HotelSources
                                     roomRs.Images= new Image[0];
                                 }
                                 roomRs.Facilities = new List<HotelFacilities>();
-                                foreach (Servicio hot in hotelinfor.Parametros.Hotel.Servicios.Servicio)
+                                foreach (Servicio service in hotelInfo.Parametros.Hotel.Servicios.Servicio)
                                 {
-                                    if(!string.IsNullOrEmpty(hot.DescServ))
-                                    roomRs.Facilities.Add(new HotelFacilities() { Type = Convert.ToString(hot.DescServ), Description = Convert.ToString(hot.DescServ), Value = "" });
+                                    if(!string.IsNullOrEmpty(service.DescServ))
+                                    roomRs.Facilities.Add(new HotelFacilities() { Type = Convert.ToString(service.DescServ), Description = Convert.ToString(service.DescServ), Value = "" });
                                 }
-                                foreach (ServicioHabitacion hot in hotelinfor.Parametros.Hotel.ServiciosHabitacion.ServicioHabitacion)
+                                foreach (ServicioHabitacion roomService in hotelInfo.Parametros.Hotel.ServiciosHabitacion.ServicioHabitacion)
                                 {
-                                    if (!string.IsNullOrEmpty(hot.Descripciones))
-                                        roomRs.Facilities.Add(new HotelFacilities() { Type = Convert.ToString(hot.Descripciones), Description = Convert.ToString(hot.Descripciones), Value = "" });
+                                    if (!string.IsNullOrEmpty(roomService.Descripciones))
+                                        roomRs.Facilities.Add(new HotelFacilities() { Type = Convert.ToString(roomService.Descripciones), Description = Convert.ToString(roomService.Descripciones), Value = "" });
                                 }
-                                if (hotelinfor.Parametros.Hotel.Direccion != null) roomRs.Address = hotelinfor.Parametros.Hotel.Direccion;
-                                if (!string.IsNullOrEmpty(hotelinfor.Parametros.Hotel.Telefono)) roomRs.PhoneNo = hotelinfor.Parametros.Hotel.Telefono;
-                                if (!string.IsNullOrEmpty(hotelinfor.Parametros.Hotel.Mail)) roomRs.Email = hotelinfor.Parametros.Hotel.Mail;
-                                if (!string.IsNullOrEmpty(hotelinfor.Parametros.Hotel.Categoria)) roomRs.StarRating = hotelinfor.Parametros.Hotel.Categoria;
-                                if (!string.IsNullOrEmpty(hotelinfor.Parametros.Hotel.Checkin)) roomRs.CheckInTime = hotelinfor.Parametros.Hotel.Checkin;
-                                if (!string.IsNullOrEmpty(hotelinfor.Parametros.Hotel.Checkout)) roomRs.CheckOutTime = hotelinfor.Parametros.Hotel.Checkout;
+                                if (hotelInfo.Parametros.Hotel.Direccion != null) roomRs.Address = hotelInfo.Parametros.Hotel.Direccion;
+                                if (!string.IsNullOrEmpty(hotelInfo.Parametros.Hotel.Telefono)) roomRs.PhoneNo = hotelInfo.Parametros.Hotel.Telefono;
+                                if (!string.IsNullOrEmpty(hotelInfo.Parametros.Hotel.Mail)) roomRs.Email = hotelInfo.Parametros.Hotel.Mail;
+                                if (!string.IsNullOrEmpty(hotelInfo.Parametros.Hotel.Categoria)) roomRs.StarRating = hotelInfo.Parametros.Hotel.Categoria;
+                                if (!string.IsNullOrEmpty(hotelInfo.Parametros.Hotel.Checkin)) roomRs.CheckInTime = hotelInfo.Parametros.Hotel.Checkin;
+                                if (!string.IsNullOrEmpty(hotelInfo.Parametros.Hotel.Checkout)) roomRs.CheckOutTime = hotelInfo.Parametros.Hotel.Checkout;
                                 roomRs.GTCityId = _searchRequest.Request.HotelCity.GTCityId;
                                 roomRs.CountryCode = _searchRequest.Request.HotelCity.CountryCode;
                                 if (!string.IsNullOrEmpty(hotel.Pob)) roomRs.CityName = Convert.ToString(hotel.Pob);
@@ -861,7 +861,7 @@ namespace HotelSources
                     {
                         #region RoomReservationRQ
                         StringBuilder sb = new StringBuilder();
-                        string cancelRqRs = string.Empty;
+                        string remarksRS = string.Empty;
                         sb.Append("<peticion>");
                         sb.Append("<nombre>Observaciones hoteles</nombre>");
                         sb.Append("<agencia>Agencia Prueba</agencia>");
@@ -880,10 +880,10 @@ namespace HotelSources
                         
                         sb.Append("</parametros>");
                         sb.Append("</peticion>");
-                        if (GetSupplierRS(sb.ToString(), HotelActionURL, out cancelRqRs))
+                        if (GetSupplierRS(sb.ToString(), HotelActionURL, out remarksRS))
                         {
                             Audit.SaveXml("Restel/Certification/Scenario4/Request24.xml",sb.ToString()); 
-                            Audit.SaveXml("Restel/Certification/Scenario4/Response24.xml",cancelRqRs.ToString());
+                            Audit.SaveXml("Restel/Certification/Scenario4/Response24.xml",remarksRS.ToString());
                         }
                         RoomReservationRQ = GetCheckRatesRQ(CheckRatesRequest);
                         Audit.SaveXml("Restel/Booking/CheckRates_RQ_" + traceid, RoomReservationRQ);
@@ -950,7 +950,7 @@ namespace HotelSources
         }
         private string GetCheckRatesRS(string PreBookingRS, CheckRatesRQ CheckRatesRequest)
         {
-            string CancelPliciesRS = string.Empty;
+            string CancelPoliciesRS = string.Empty;
             try
             {
                 if (CheckRatesRequest.GeneralInfo.RequestedCurrency != "GBP")
@@ -1066,15 +1066,15 @@ namespace HotelSources
                 }
 
                 #endregion
-                CancelPliciesRS = preBookingRS.Serialize<CheckRatesRS>();
+                CancelPoliciesRS = preBookingRS.Serialize<CheckRatesRS>();
             }
             catch (Exception ex)
             {
-                CancelPliciesRS = ex.Message;
+                CancelPoliciesRS = ex.Message;
                 Audit.Add(traceid, EventType.PreBook.ToString(), ex.Message, ex.ToString(), "Restel", false);
             }
 
-            return CancelPliciesRS;
+            return CancelPoliciesRS;
         }
         #endregion
 
@@ -1396,7 +1396,7 @@ namespace HotelSources
 
         #region common
 
-        private bool GetSupplierRS(string pRequest, string HotelActionURL, out string pSearchRS)
+        private bool GetSupplierRS(string pRequest, string HotelActionURL, out string pResponse)
         {
             try
             {
@@ -1410,16 +1410,16 @@ namespace HotelSources
                 Stream reqStream = request.GetRequestStream();
                 reqStream.Write(reqBytes, 0, reqBytes.Length);
                 reqStream.Close();
-                using HttpWebResponse objResponseFlights = (HttpWebResponse)request.GetResponse();
-                using StreamReader oReader = new StreamReader(objResponseFlights.GetResponseStream(), Encoding.UTF8);
-                pSearchRS = oReader.ReadToEnd().Replace("<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?>","").Replace("<!DOCTYPE respuesta SYSTEM \"http://xml.hotelresb2b.com/xml/dtd/res_disponibilidad_110.dtd\">","");
-                if (pSearchRS.Contains("Check-in date cannot be earlier than the current date."))
+                using HttpWebResponse objResponse = (HttpWebResponse)request.GetResponse();
+                using StreamReader oReader = new StreamReader(objResponse.GetResponseStream(), Encoding.UTF8);
+                pResponse = oReader.ReadToEnd().Replace("<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?>","").Replace("<!DOCTYPE respuesta SYSTEM \"http://xml.hotelresb2b.com/xml/dtd/res_disponibilidad_110.dtd\">","");
+                if (pResponse.Contains("Check-in date cannot be earlier than the current date."))
                     return false;
             
             }
             catch (Exception ex)
             {
-                pSearchRS = Audit.SerializeError(ex.Message, traceid);
+                pResponse = Audit.SerializeError(ex.Message, traceid);
                 return false;
             }
             return true;
