@@ -106,8 +106,8 @@ namespace HotelSources
                         {
                             try
                             {
-                                Audit.SaveXml("Restel/Certification/Scenario4/Request110.xml", searchRQ.ToString());
-                                Audit.SaveXml("Restel/Certification/Scenario4/Response110.xml", searchRS.ToString());
+                                Audit.SaveXml("Restel/Certification/Scenario4/Request110.xml", searchRQ);
+                                Audit.SaveXml("Restel/Certification/Scenario4/Response110.xml", searchRS);
                                 #region ProcessResult
                                 Audit.SaveXml("Restel/Search/RS_" + traceid, "<HotelResults>"+searchRS+"</HotelResults>");
                                 GetSearchRS(searchRS, ref response, ref SupplierCount, ref ParseCount);
@@ -328,7 +328,7 @@ namespace HotelSources
 
                             // Photos
                             if (string.IsNullOrEmpty(stay.BasicPropertyInfo.HotelPictures))
-                                stay.BasicPropertyInfo.HotelPictures = Convert.ToString(hw.Foto);
+                                stay.BasicPropertyInfo.HotelPictures = hw.Foto;
 
                             // Star rating
                             if (hw.Cat != null)
@@ -338,7 +338,7 @@ namespace HotelSources
                                     stay.BasicPropertyInfo.StarRating = HotelProperty.GetStarRating(hw.Cat);
                                     if (response.Filter.HotelRating == null || !response.Filter.HotelRating.Contains(stay.BasicPropertyInfo.StarRating))
                                     {
-                                            response.Filter.HotelRating = Convert.ToString(response.Filter.HotelRating)+(!string.IsNullOrEmpty(response.Filter.HotelRating)?",":"")+stay.BasicPropertyInfo.StarRating;
+                                            response.Filter.HotelRating = response.Filter.HotelRating+(!string.IsNullOrEmpty(response.Filter.HotelRating)?",":"")+stay.BasicPropertyInfo.StarRating;
                                     }
                                 }
                                
@@ -600,9 +600,9 @@ namespace HotelSources
                             #region Hotel Details
                             if (hotel.Cod != null && hotel.Cod != null) roomRs.HotelCode = "|" + hotel.Cod;
                             if (hotel.Nom != null && string.IsNullOrEmpty(roomRs.HotelName)) roomRs.HotelName = hotel.Nom;
-                            if (hotel.Lat != null) roomRs.Latitude = Convert.ToString(hotel.Lat);
-                            if (hotel.Lon != null) roomRs.Longitude = Convert.ToString(hotel.Lon);
-                            if (hotel.Desc != null) roomRs.HotelDescription = Convert.ToString(hotel.Desc);
+                            if (hotel.Lat != null) roomRs.Latitude = hotel.Lat;
+                            if (hotel.Lon != null) roomRs.Longitude = hotel.Lon;
+                            if (hotel.Desc != null) roomRs.HotelDescription = hotel.Desc;
                             #region hotelInfo
                             StringBuilder sb1 = new StringBuilder();
                             string hotelInfoRS = string.Empty;
@@ -626,7 +626,7 @@ namespace HotelSources
                                     int imgCount = 0;
                                      foreach (string _img in imageList)
                                     {
-                                        roomRs.Images[imgCount] = new Image() { Url = _img?.ToString() };
+                                        roomRs.Images[imgCount] = new Image() { Url = _img };
                                         imgCount++;
 
                                     }
@@ -640,12 +640,12 @@ namespace HotelSources
                                 foreach (Servicio service in hotelInfo.Parametros.Hotel.Servicios.Servicio)
                                 {
                                     if(!string.IsNullOrEmpty(service.DescServ))
-                                    roomRs.Facilities.Add(new HotelFacilities() { Type = Convert.ToString(service.DescServ), Description = Convert.ToString(service.DescServ), Value = "" });
+                                    roomRs.Facilities.Add(new HotelFacilities() { Type = service.DescServ, Description = service.DescServ, Value = "" });
                                 }
                                 foreach (ServicioHabitacion roomService in hotelInfo.Parametros.Hotel.ServiciosHabitacion.ServicioHabitacion)
                                 {
                                     if (!string.IsNullOrEmpty(roomService.Descripciones))
-                                        roomRs.Facilities.Add(new HotelFacilities() { Type = Convert.ToString(roomService.Descripciones), Description = Convert.ToString(roomService.Descripciones), Value = "" });
+                                        roomRs.Facilities.Add(new HotelFacilities() { Type = roomService.Descripciones, Description = roomService.Descripciones, Value = "" });
                                 }
                                 if (hotelInfo.Parametros.Hotel.Direccion != null) roomRs.Address = hotelInfo.Parametros.Hotel.Direccion;
                                 if (!string.IsNullOrEmpty(hotelInfo.Parametros.Hotel.Telefono)) roomRs.PhoneNo = hotelInfo.Parametros.Hotel.Telefono;
@@ -655,7 +655,7 @@ namespace HotelSources
                                 if (!string.IsNullOrEmpty(hotelInfo.Parametros.Hotel.Checkout)) roomRs.CheckOutTime = hotelInfo.Parametros.Hotel.Checkout;
                                 roomRs.GTCityId = _searchRequest.Request.HotelCity.GTCityId;
                                 roomRs.CountryCode = _searchRequest.Request.HotelCity.CountryCode;
-                                if (!string.IsNullOrEmpty(hotel.Pob)) roomRs.CityName = Convert.ToString(hotel.Pob);
+                                if (!string.IsNullOrEmpty(hotel.Pob)) roomRs.CityName = hotel.Pob;
                             }
                             if (hotel.Nom != null && string.IsNullOrEmpty(roomRs.HotelName)) roomRs.HotelName = hotel.Nom;
                             HotelProperty.GetCityInfo(ref roomRs, _searchRequest.Request.HotelCity);
@@ -716,16 +716,16 @@ namespace HotelSources
                 }
             }
             var roomStayCandidates = _searchRequest.Request.Rooms;
-            roomList = roomList.AsEnumerable<Reg>().OrderBy(o => Convert.ToDecimal(o.Prr)).ToList();
+            roomList = roomList.OrderBy(o => Convert.ToDecimal(o.Prr)).ToList();
             List<List<Reg>> SeparateRoomList = new List<List<Reg>>();
             foreach (var RoomStay in roomStayCandidates)
             {
-                List<Reg> SpecificOccupancyRates = roomList.AsEnumerable<Reg>().OrderBy(o => Convert.ToDecimal(o.Prr)).ToList().Where(y => y.AdultChldCode == RoomStay.GuestCounts[0].Count + "-" + Convert.ToInt32(RoomStay.GuestCounts.Length == 2 ? RoomStay.GuestCounts[1].Count : "0").ToString()).ToList();
+                List<Reg> SpecificOccupancyRates = roomList.OrderBy(o => Convert.ToDecimal(o.Prr)).ToList().Where(y => y.AdultChldCode == RoomStay.GuestCounts[0].Count + "-" + Convert.ToInt32(RoomStay.GuestCounts.Length == 2 ? RoomStay.GuestCounts[1].Count : "0").ToString()).ToList();
                 SeparateRoomList.Add(SpecificOccupancyRates);   
             }
             if (roomStayCandidates.Length == 1)
             {
-                var temp = SeparateRoomList[0].AsEnumerable<Reg>().Select(dt1 => new { dt1 }).ToList();
+                var temp = SeparateRoomList[0].Select(dt1 => new { dt1 }).ToList();
                 SeparateRoomList.Clear();
                 foreach (var a in temp)
                 {
@@ -736,7 +736,7 @@ namespace HotelSources
             }
             if (roomStayCandidates.Length == 2)
             {
-                var temp = SeparateRoomList[0].AsEnumerable<Reg>().SelectMany(dt1 => SeparateRoomList[1].AsEnumerable<Reg>(), (dt1, dt2) => new { dt1, dt2 }).ToList();
+                var temp = SeparateRoomList[0].SelectMany(dt1 => SeparateRoomList[1], (dt1, dt2) => new { dt1, dt2 }).ToList();
                 SeparateRoomList.Clear();
                 foreach (var a in temp)
                 {
@@ -748,7 +748,7 @@ namespace HotelSources
             }
             if (roomStayCandidates.Length == 3)
             {
-                var temp = SeparateRoomList[0].AsEnumerable<Reg>().SelectMany(dt1 => SeparateRoomList[1].AsEnumerable<Reg>(), (dt1, dt2) => new { dt1, dt2 }).SelectMany(a => SeparateRoomList[2].AsEnumerable<Reg>(), (a, dt3) => new { a.dt1, a.dt2, dt3 }).ToList();
+                var temp = SeparateRoomList[0].SelectMany(dt1 => SeparateRoomList[1], (dt1, dt2) => new { dt1, dt2 }).SelectMany(a => SeparateRoomList[2], (a, dt3) => new { a.dt1, a.dt2, dt3 }).ToList();
                 SeparateRoomList.Clear();
                 foreach (var a in temp)
                 {
@@ -761,7 +761,7 @@ namespace HotelSources
             }
             if (roomStayCandidates.Length == 4)
             {
-                var temp = SeparateRoomList[0].AsEnumerable<Reg>().SelectMany(RM1 => SeparateRoomList[1].AsEnumerable<Reg>(), (RM1, RM2) => new { RM1, RM2 }).SelectMany(a => SeparateRoomList[2].AsEnumerable<Reg>(), (a, RM3) => new { a, RM3 }).SelectMany(a => SeparateRoomList[3].AsEnumerable<Reg>(), (a, RM4) => new { a.a.RM1, a.a.RM2, a.RM3, RM4 }).ToList();
+                var temp = SeparateRoomList[0].SelectMany(RM1 => SeparateRoomList[1], (RM1, RM2) => new { RM1, RM2 }).SelectMany(a => SeparateRoomList[2], (a, RM3) => new { a, RM3 }).SelectMany(a => SeparateRoomList[3], (a, RM4) => new { a.a.RM1, a.a.RM2, a.RM3, RM4 }).ToList();
                 int i = 0;
                 SeparateRoomList.Clear();
                 foreach (var a in temp)
@@ -799,9 +799,9 @@ namespace HotelSources
 
 
                     if (reg.Pvp != null && Convert.ToDecimal(reg.Pvp) > Convert.ToDecimal(reg.Prr))
-                        pr += Convert.ToDecimal(reg.Pvp) / (decimal)Convert.ToInt32(reg.Lin[0].Split('#')[1]);
+                        pr += Convert.ToDecimal(reg.Pvp) / Convert.ToInt32(reg.Lin[0].Split('#')[1]);
                     else
-                        pr += Convert.ToDecimal(reg.Prr) / (decimal)Convert.ToInt32(reg.Lin[0].Split('#')[1]);
+                        pr += Convert.ToDecimal(reg.Prr) / Convert.ToInt32(reg.Lin[0].Split('#')[1]);
                     foreach (string lin in reg.Lin)
                     {
                         var existing = lineCodes.Where(x => x == lin).ToList();
@@ -883,7 +883,7 @@ namespace HotelSources
                         if (GetSupplierRS(sb.ToString(), HotelActionURL, out remarksRS))
                         {
                             Audit.SaveXml("Restel/Certification/Scenario4/Request24.xml",sb.ToString()); 
-                            Audit.SaveXml("Restel/Certification/Scenario4/Response24.xml",remarksRS.ToString());
+                            Audit.SaveXml("Restel/Certification/Scenario4/Response24.xml",remarksRS);
                         }
                         RoomReservationRQ = GetCheckRatesRQ(CheckRatesRequest);
                         Audit.SaveXml("Restel/Booking/CheckRates_RQ_" + traceid, RoomReservationRQ);
@@ -900,7 +900,7 @@ namespace HotelSources
                         try
                         {
                             Audit.SaveXml("Restel/Certification/Scenario4/Request144.xml",RoomReservationRQ);
-                            Audit.SaveXml("Restel/Certification/Scenario4/Response144.xml",ReservationRS.ToString());
+                            Audit.SaveXml("Restel/Certification/Scenario4/Response144.xml",ReservationRS);
                             Audit.SaveXml("Restel/Booking/CheckRates_RS_" + traceid, ReservationRS);
                             PreBookingRS = GetCheckRatesRS(ReservationRS, CheckRatesRequest);
                             Audit.Add(traceid, EventType.PreBook.ToString(), "successfully done supplier prebooking", string.Empty, "Restel", true, RoomReservationRQ, ReservationRS);
@@ -1012,7 +1012,7 @@ namespace HotelSources
                             CancelPenaltyType cancelPenalty = new CancelPenaltyType();
                             cancelPenalty.AmountPercent = new AmountPercentType();
                             cancelPenalty.AmountPercent.BasisType = AmountPercentTypeBasisType.ShowPercentByDefault;
-                            cancelPenalty.AmountPercent.Percent =Convert.ToDecimal("100");
+                            cancelPenalty.AmountPercent.Percent =100;
                             cancelPenalty.End = CheckRatesRequest.StayDateRange.Start;
                             cancelPenalty.Start = DateTime.Now.Date;
                             CancelPoliciesList.Add(cancelPenalty);
@@ -1048,7 +1048,7 @@ namespace HotelSources
                                 cancPol.CancelPenalties = cancPol?.CancelPenalties?.OrderBy(x => x.Start)?.Take(1)?.ToArray();
                                 
                                 preBookingRS.CancelPolicies = cancPol;
-                            Audit.SaveXml("Rooms/ParseRS_" + traceid + "_" + HotelSource.Restel.ToString(), roomRs.Serialize<HotelRoomRS>().Replace(Convert.ToString("<?xml version=\"1.0\" encoding=\"utf-16\"?>"), ""));
+                            Audit.SaveXml("Rooms/ParseRS_" + traceid + "_" + HotelSource.Restel.ToString(), roomRs.Serialize<HotelRoomRS>().Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", ""));
                             preBookingRS.Status = "Success";
                             }
                             catch (Exception ex)
@@ -1102,12 +1102,12 @@ namespace HotelSources
                 #endregion
 
                 #region Book
-                if (RoomReservationRQ != string.Empty && Convert.ToString(ConfigurationManager.AppSettings["IsBookingLive"]) == "1" && GetSupplierRS(RoomReservationRQ, HotelActionURL, out ReservationRS))
+                if (RoomReservationRQ != string.Empty && ConfigurationManager.AppSettings["IsBookingLive"] == "1" && GetSupplierRS(RoomReservationRQ, HotelActionURL, out ReservationRS))
                 {
                     try
                     {
                         Audit.SaveXml("Restel/Certification/Scenario4/Request3.xml",RoomReservationRQ);
-                        Audit.SaveXml("Restel/Certification/Scenario4/Response3.xml",ReservationRS.ToString());
+                        Audit.SaveXml("Restel/Certification/Scenario4/Response3.xml",ReservationRS);
                         BookingRS = GetBookingRS(ReservationRS, BookRequest, ref status);
                         Audit.InsertBookingDetail(BookRequest.FileBookingId, BookRequest.TraceId, "Restel", BookRequest.Agent.UserName, status.ToString(), RoomReservationRQ, ReservationRS, BookRequest.Serialize<HotelBookRQ>(), BookingRS, "Restel");
 
@@ -1123,7 +1123,7 @@ namespace HotelSources
                 }
                 #endregion
                 Audit.SaveXml("Restel/Booking/RS_" + traceid, ReservationRS);
-                if (Convert.ToString(ConfigurationManager.AppSettings["IsSaveBookingLogs"]) == "1")
+                if (ConfigurationManager.AppSettings["IsSaveBookingLogs"] == "1")
                     Audit.CopyLogsByTraceId(traceid, BookRequest.FileBookingId, "Restel");
             }
             else
@@ -1165,7 +1165,7 @@ namespace HotelSources
                         {
 
                         Audit.SaveXml("Restel/Certification/Scenario4/Request142.xml",sb.ToString());
-                        Audit.SaveXml("Restel/Certification/Scenario4/Response142.xml",cancelRqRs.ToString());
+                        Audit.SaveXml("Restel/Certification/Scenario4/Response142.xml",cancelRqRs);
                         }
                         responseNode = xmlDoc.SelectSingleNode("respuesta/parametros/observaciones");
                         if (r.Parametros.Observaciones != null && responseNode != null)
@@ -1289,7 +1289,7 @@ namespace HotelSources
             {
                     
                 Audit.SaveXml("Restel/Booking/PreBook_RQ_" + traceid,RoomReservationRQ);
-                Audit.SaveXml("Restel/Booking/PreBook_RS_" + traceid,RoomReservationRS.ToString());
+                Audit.SaveXml("Restel/Booking/PreBook_RS_" + traceid,RoomReservationRS);
                 var ser = new SerializeDeserialize<Respuesta>();
                 Respuesta RR = ser.DeserializeData(RoomReservationRS.Replace("<?xml version=\"1.0\"?>", ""));
                 var RoomResults = Audit.FetchHotelXml("Rooms/ParseRS_" + traceid + "_" + HotelSource.Restel.ToString());
@@ -1346,8 +1346,8 @@ namespace HotelSources
                     sb.Append("<agencia>Agencia prueba</agencia>");
                     sb.Append("<tipo>401</tipo>");
                     sb.Append("<parametros>");
-                    sb.Append("<localizador_largo>" + CancelRequest.SupplierRef.ToString().Split('^')[0] + "</localizador_largo>");
-                    sb.Append("<localizador_corto>" + CancelRequest.SupplierRef.ToString().Split('^')[1] + "</localizador_corto>");
+                    sb.Append("<localizador_largo>" + CancelRequest.SupplierRef.Split('^')[0] + "</localizador_largo>");
+                    sb.Append("<localizador_corto>" + CancelRequest.SupplierRef.Split('^')[1] + "</localizador_corto>");
                     sb.Append("</parametros>");
                     sb.Append("</peticion>");
                     Audit.SaveXml("Restel/Cancel/RQ_" + traceid, sb.ToString());
@@ -1356,7 +1356,7 @@ namespace HotelSources
                         try
                         {
                             Audit.SaveXml("Restel/Certification/Scenario4/Request401.xml",sb.ToString());
-                            Audit.SaveXml("Restel/Certification/Scenario4/Response401.xml",cancelRS.ToString());
+                            Audit.SaveXml("Restel/Certification/Scenario4/Response401.xml",cancelRS);
                             Audit.SaveXml("Restel/Cancel/RS_" + traceid, cancelRS);
                             XmlDocument xmlDoc = new XmlDocument();
                             xmlDoc.LoadXml(cancelRS);
