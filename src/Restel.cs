@@ -284,7 +284,6 @@ namespace HotelSources
 
                 var ser = new SerializeDeserialize<HotelResults>();
                 HotelResults hotelResults = ser.DeserializeData(searchRS.Replace("<?xml version=\"1.0\"?>", ""));
-                XmlDocument xmlDoc = new XmlDocument();
 
                 if (hotelResults != null)
                 {
@@ -568,16 +567,11 @@ namespace HotelSources
                 string roomcodes = string.Empty;
                 if (hotelId.Split('|').Count() > 2)
                     roomcodes = !string.IsNullOrEmpty(hotelId.Split('|')[2]) ? hotelId.Split('|')[2] : "";
-                string BoardSelected = string.Empty;
-                string RoomSelected = string.Empty;
                 var roomRs = new HotelRoomRS();
-                List<RoomsType> roomTypes = new List<RoomsType>();
-                List<RoomsType> SelectedroomTypes = new List<RoomsType>();
                 roomRs.EchoToken = _searchRequest.EchoToken;
                 roomRs.TransactionIdentifier = traceid;
                 roomRs.TimeStamp = DateTime.Now;
                 roomRs.SourceId = (int)HotelBookingEngine.HotelSource.Restel;
-                var Request = _searchRequest.Request;
                 #region Amenities
 
                 BasicAmenity RoomAmenities = new BasicAmenity();
@@ -596,9 +590,8 @@ namespace HotelSources
 
                         if (hotel.Cod == hcodes[1])
                         {
-                            var bpi = new BasicPropertyInfoType();
                             #region Hotel Details
-                            if (hotel.Cod != null && hotel.Cod != null) roomRs.HotelCode = "|" + hotel.Cod;
+                            if (hotel.Cod != null) roomRs.HotelCode = "|" + hotel.Cod;
                             if (hotel.Nom != null && string.IsNullOrEmpty(roomRs.HotelName)) roomRs.HotelName = hotel.Nom;
                             if (hotel.Lat != null) roomRs.Latitude = hotel.Lat;
                             if (hotel.Lon != null) roomRs.Longitude = hotel.Lon;
@@ -681,14 +674,11 @@ namespace HotelSources
         }
         private List<RoomsType> GetRoomCombination(Hot hotel, string hotelId,ref BasicAmenity RoomAmenities, ref string OtherAmenities,string meal,int SourceId)
         {
-            Hot c = hotel;
             List<RoomsType> roomTypes = new List<RoomsType>();
-            List<string> cxs = new List<string>();
-            List<string> availMeals = new List<string>();
             #region BuildPriceCombination
 
             List<Reg> roomList = new List<Reg>();
-            foreach (Pax p in c.Res.Pax)
+            foreach (Pax p in hotel.Res.Pax)
             {
                 foreach (Hab hab in p.Hab)
                 {
@@ -999,7 +989,6 @@ namespace HotelSources
                                 cancelPenalty.End = (string.IsNullOrEmpty(cancelPenalty.End.ToString()) ? (CheckRatesRequest.StayDateRange.Start.AddHours(-(24 * CheckRatesRequest.Agent.PrePaymentDeadline))) : ((Convert.ToDateTime(cancelPenalty.End).Date.AddDays(-CheckRatesRequest.Agent.PrePaymentDeadline)) < DateTime.Now.Date ? DateTime.Now.Date : Convert.ToDateTime(cancelPenalty.End).Date.AddDays(-CheckRatesRequest.Agent.PrePaymentDeadline)));
                                 if (r.Parametros.PoliticaCanc.Count == k + 1)
                                 {
-                                    cancelPenalty.Start = cancelPenalty.Start;
                                     cancelPenalty.End = CheckRatesRequest.StayDateRange.Start;
                                 }
                                 k++;
@@ -1431,10 +1420,7 @@ namespace HotelSources
 
         private string GetInfo(string total, string currency)
         {
-            string roomName = string.Empty;
-            roomName = total + "|" + getCurrency(currency) + "|supplierdeadline";
-
-            return EncryptDecryptData.Encode(roomName);
+            return EncryptDecryptData.Encode(total + "|" + getCurrency(currency) + "|supplierdeadline");
         }
         private string getMealType(string code)
         {
