@@ -224,9 +224,7 @@ namespace HotelSources
                     HotelStaticData objStaticData = new HotelStaticData() { GTCityId = _searchRequest.Request.HotelCity.GTCityId };
                     _searchRequest.dsHotelData = objStaticData.GetHotelDetailCityWise();
                 }
-                // ------------------------
-                // 1. Build a HotelCode -> DataRow dictionary
-                // ------------------------
+                // Build a HotelCode -> DataRow dictionary
                 var codeToRowMap = new Dictionary<string, DataRow>();
 
                 var rows = _searchRequest.dsHotelData.Tables[0];
@@ -294,7 +292,7 @@ namespace HotelSources
                         {
                             
                             SupplierCount++;
-                            // === 1. Prepare the HotelStay object ===
+                            // Prepare the HotelStay object
                             var stay = new HotelStay
                             {
                                 SourceId = (int)HotelSource.Restel,
@@ -304,7 +302,7 @@ namespace HotelSources
                                 }
                             };
 
-                            // === 2. Merge common info from codeToRowMap ===
+                            // Merge common info from codeToRowMap
                             HotelProperty.GetCommonHotelInfo_V1(
                                 codeToRowMap, ref response, ref stay, supplierColumn);
                             if(string.IsNullOrEmpty(stay.BasicPropertyInfo.HotelCode.Split('|')[0]))
@@ -358,7 +356,7 @@ namespace HotelSources
 
                             foreach (var reg in allRegs)
                             {
-                                // 1. Check if the reg meal type is within the allowed set (if hasMealFilter is true)
+                                // Check if the reg meal type is within the allowed set (if hasMealFilter is true)
                                 if (hasMealFilter)
                                 {
                                     string regMeal = getMealType(reg.reg.Cod.ToUpper());
@@ -371,7 +369,7 @@ namespace HotelSources
 
                                 }
 
-                                // 2. Add to PriceList
+                                // Add to PriceList
                                 PriceList.Add(new Reg
                                 {
                                     RoomName = reg.hab.Desc,
